@@ -346,8 +346,8 @@ namespace EllaVan
             bool fpsHot = false;
             if (FpsOk)
             {
-                double fps, low;
-                double[] ms;
+                double fps = 0, low = 0;
+                double[] ms = null;
                 // The overlay's own process is never measured, so it cannot report itself as the
                 // game.
                 fpsHot = pid != selfPid && FpsCounter.Stats(pid, out fps, out low, out ms);
