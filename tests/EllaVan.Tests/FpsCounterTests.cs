@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using EllaVan;
 using Xunit;
 
 namespace EllaVan.Tests;
@@ -16,6 +15,8 @@ public class FpsCounterTests
     private static readonly Guid Dxgi = new("ca11c036-0102-4a2d-a6ad-f03cfed5d3c9");
     private static readonly Guid D3D9 = new("783aca0a-790e-4d7f-8451-aa850511c6b9");
     private static readonly long Freq = Stopwatch.Frequency;
+    private static readonly MethodInfo OnRecord =
+        typeof(FpsCounter).GetMethod("OnRecord", BindingFlags.NonPublic | BindingFlags.Static)!;
 
     private static void Record(Guid provider, short id, int pid, long timestamp)
     {
@@ -27,8 +28,7 @@ public class FpsCounterTests
             Marshal.WriteInt64(rec, 16, timestamp);
             Marshal.StructureToPtr(provider, rec + 24, false);
             Marshal.WriteInt16(rec, 40, id);
-            typeof(FpsCounter).GetMethod("OnRecord", BindingFlags.NonPublic | BindingFlags.Static)!
-                .Invoke(null, new object[] { rec });
+            OnRecord.Invoke(null, new object[] { rec });
         }
         finally { Marshal.FreeHGlobal(rec); }
     }

@@ -1,4 +1,3 @@
-using EllaVan;
 using Xunit;
 
 namespace EllaVan.Tests;
