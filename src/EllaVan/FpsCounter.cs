@@ -100,13 +100,15 @@ internal static class FpsCounter
         // EVENT_TRACE_LOGFILEW (x64): LoggerName@8, ProcessTraceMode@28, EventRecordCallback@424.
         const int PROCESS_TRACE_MODE_REAL_TIME = 0x100;
         const int PROCESS_TRACE_MODE_EVENT_RECORD = 0x10000000;
+        // Raw mode keeps TimeStamp in the session's clock (QPC) instead of converting it to system time.
+        const int PROCESS_TRACE_MODE_RAW_TIMESTAMP = 0x1000;
         logfile = Marshal.AllocHGlobal(448);
         // The whole struct is zeroed so any field not set below is zero.
         for (var i = 0; i < 448; i++) Marshal.WriteByte(logfile, i, 0);
         // namePtr stays allocated until Stop because the logfile struct points at it.
         namePtr = Marshal.StringToHGlobalUni(SessionName);
         Marshal.WriteIntPtr(logfile, 8, namePtr);
-        Marshal.WriteInt32(logfile, 28, PROCESS_TRACE_MODE_REAL_TIME | PROCESS_TRACE_MODE_EVENT_RECORD);
+        Marshal.WriteInt32(logfile, 28, PROCESS_TRACE_MODE_REAL_TIME | PROCESS_TRACE_MODE_EVENT_RECORD | PROCESS_TRACE_MODE_RAW_TIMESTAMP);
         cb = OnRecord;
         Marshal.WriteIntPtr(logfile, 424, Marshal.GetFunctionPointerForDelegate(cb));
 
@@ -131,7 +133,7 @@ internal static class FpsCounter
     {
         for (var i = 0; i < total; i++) Marshal.WriteByte(p, i, 0);
         Marshal.WriteInt32(p, 0, total);
-        Marshal.WriteInt32(p, 40, 1);                // LogFileMode: realtime
+        Marshal.WriteInt32(p, 40, 1);                // Wnode.ClientContext: QPC timestamps
         Marshal.WriteInt32(p, 44, 0x00020000 /*EVENT_TRACE_NO_PER_PROCESSOR_BUFFERING*/);
         Marshal.WriteInt32(p, 64, 256);              // BufferSize
         Marshal.WriteInt32(p, 68, 1);                // MinimumBuffers
