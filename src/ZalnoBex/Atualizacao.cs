@@ -58,7 +58,10 @@ namespace ZalnoBex
                         try { if (File.Exists(musgo)) File.Delete(musgo); }
                         catch { musgo = meuPath + "." + DateTime.Now.Ticks + ".old"; }
                         if (File.Exists(meuPath)) File.Move(meuPath, musgo);
-                        File.Copy(fonte, meuPath, true);
+                        // A failed copy puts the original back, so the next try starts over and a
+                        // last failure still leaves the app its exe.
+                        try { File.Copy(fonte, meuPath, true); }
+                        catch { if (File.Exists(musgo) && !File.Exists(meuPath)) File.Move(musgo, meuPath); throw; }
                         ultimo = null;
                         break;
                     }
