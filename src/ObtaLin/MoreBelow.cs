@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Management;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -17,10 +18,11 @@ namespace ObtaLin
     {
         private readonly ScrollViewer sv;
         private readonly Grid host;
-        private static readonly HashSet<ScrollViewer> done = new HashSet<ScrollViewer>();
-        private static readonly HashSet<ScrollViewer> waiting = new HashSet<ScrollViewer>();
+        // Weak keys: a closed window's viewers are not kept alive by these sets.
+        private static readonly ConditionalWeakTable<ScrollViewer, object> done = new ConditionalWeakTable<ScrollViewer, object>();
+        private static readonly ConditionalWeakTable<ScrollViewer, object> waiting = new ConditionalWeakTable<ScrollViewer, object>();
         private static string label;
-        private static bool hooked;
+        private static readonly ConditionalWeakTable<FrameworkElement, object> hooked = new ConditionalWeakTable<FrameworkElement, object>();
 
         private MoreBelow(ScrollViewer sv, string text) : base(sv)
         {
@@ -99,10 +101,11 @@ namespace ObtaLin
             label = text;
             foreach (ScrollViewer sv in Find(root)) Attach(sv);
             FrameworkElement fe = root as FrameworkElement;
-            if (fe != null && !hooked)
+            object seen;
+            if (fe != null && !hooked.TryGetValue(fe, out seen))
             {
-                // rescan after layout passes, coalesced into one queued background scan
-                hooked = true;
+                // rescan after layout passes, coalesced into one queued background scan; each root is hooked once
+                hooked.Add(fe, null);
                 // The flag collapses many LayoutUpdated events into a single pending background
                 // rescan.
                 bool queued = false;
@@ -117,15 +120,17 @@ namespace ObtaLin
 
         private static void Attach(ScrollViewer sv)
         {
-            // Each viewer is adorned at most once, for the process lifetime.
-            if (sv == null || label == null || done.Contains(sv)) return;
+            // Each viewer is adorned at most once, for its lifetime.
+            object seen;
+            if (sv == null || label == null || done.TryGetValue(sv, out seen)) return;
             if (sv.TemplatedParent is System.Windows.Controls.Primitives.TextBoxBase || sv.TemplatedParent is ComboBox || sv.TemplatedParent is PasswordBox) return;   // text inputs and dropdowns get no hint
             if (!sv.IsVisible)   // hidden panes: wait until shown
             {
-                // Add returns false if a handler is already waiting, so repeated rescans do not
+                // A viewer already waiting keeps its one handler, so repeated rescans do not
                 // stack handlers.
-                if (waiting.Add(sv))
+                if (!waiting.TryGetValue(sv, out seen))
                 {
+                    waiting.Add(sv, null);
                     DependencyPropertyChangedEventHandler h = null;
                     h = delegate
                     {
@@ -144,7 +149,7 @@ namespace ObtaLin
             // Without an adorner layer the viewer is not marked done, so a later rescan can try
             // again.
             if (layer == null) return;
-            done.Add(sv);
+            done.Add(sv, null);
             layer.Add(new MoreBelow(sv, label));
         }
 
