@@ -101,8 +101,7 @@ namespace ObtaLin
             label = text;
             foreach (ScrollViewer sv in Find(root)) Attach(sv);
             FrameworkElement fe = root as FrameworkElement;
-            object seen;
-            if (fe != null && !hooked.TryGetValue(fe, out seen))
+            if (fe != null && !hooked.TryGetValue(fe, out _))
             {
                 // rescan after layout passes, coalesced into one queued background scan; each root is hooked once
                 hooked.Add(fe, null);
@@ -121,14 +120,13 @@ namespace ObtaLin
         private static void Attach(ScrollViewer sv)
         {
             // Each viewer is adorned at most once, for its lifetime.
-            object seen;
-            if (sv == null || label == null || done.TryGetValue(sv, out seen)) return;
+            if (sv == null || label == null || done.TryGetValue(sv, out _)) return;
             if (sv.TemplatedParent is System.Windows.Controls.Primitives.TextBoxBase || sv.TemplatedParent is ComboBox || sv.TemplatedParent is PasswordBox) return;   // text inputs and dropdowns get no hint
             if (!sv.IsVisible)   // hidden panes: wait until shown
             {
                 // A viewer already waiting keeps its one handler, so repeated rescans do not
                 // stack handlers.
-                if (!waiting.TryGetValue(sv, out seen))
+                if (!waiting.TryGetValue(sv, out _))
                 {
                     waiting.Add(sv, null);
                     DependencyPropertyChangedEventHandler h = null;
