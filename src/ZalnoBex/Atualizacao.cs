@@ -54,14 +54,14 @@ namespace ZalnoBex
                         // The running exe can be renamed but not deleted, so it is moved aside; if
                         // an older ".old" is still locked, a tick-stamped name keeps the move from
                         // colliding.
-                        var musgo = meuPath + ".old";
-                        try { if (File.Exists(musgo)) File.Delete(musgo); }
-                        catch { musgo = meuPath + "." + DateTime.Now.Ticks + ".old"; }
-                        if (File.Exists(meuPath)) File.Move(meuPath, musgo);
+                        var antigo = meuPath + ".old";
+                        try { if (File.Exists(antigo)) File.Delete(antigo); }
+                        catch { antigo = meuPath + "." + DateTime.Now.Ticks + ".old"; }
+                        if (File.Exists(meuPath)) File.Move(meuPath, antigo);
                         // A failed copy puts the original back, so the next try starts over and a
                         // last failure still leaves the app its exe.
                         try { File.Copy(fonte, meuPath, true); }
-                        catch { if (File.Exists(musgo) && !File.Exists(meuPath)) File.Move(musgo, meuPath); throw; }
+                        catch { if (File.Exists(antigo) && !File.Exists(meuPath)) File.Move(antigo, meuPath); throw; }
                         ultimo = null;
                         break;
                     }
