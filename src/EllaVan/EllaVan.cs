@@ -108,7 +108,7 @@ namespace EllaVan
                                 if (v is long) b = (long)v;
                                 else if (v is int) b = (uint)(int)v;
                                 else if (v is byte[] && ((byte[])v).Length >= 4)
-                                    b = (long)(((byte[])v).Length >= 8 ? (ulong)BitConverter.ToInt64((byte[])v, 0) : (uint)BitConverter.ToUInt32((byte[])v, 0));
+                                    b = ((byte[])v).Length >= 8 ? BitConverter.ToInt64((byte[])v, 0) : BitConverter.ToUInt32((byte[])v, 0);
                                 // One adapter subkey that cannot be opened or parsed is skipped
                                 // without ending the scan.
                                 if (b / 1073741824.0 > best) best = b / 1073741824.0;

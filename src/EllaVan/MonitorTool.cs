@@ -83,7 +83,7 @@ namespace EllaVan {
             ovGrid.Children.Add(ovInfo);
 
             // Botão que liga/desliga o mini-painel por cima do jogo.
-            ovBtn = new Button { Style = (Style)Shell.Res("Btn"),
+            ovBtn = new Button { Style = Shell.Res("Btn"),
                                  Content = "LIGAR MINI-PAINEL", Margin = new Thickness(0, 10, 0, 0) };
             ovBtn.Click += delegate { ToggleOverlay(); };
             ovInfo.Children.Add(ovBtn);
@@ -96,7 +96,7 @@ namespace EllaVan {
             recInfo.Children.Add(Head("GRAVAR SESSÃO DE JOGO"));
             recInfo.Children.Add(new TextBlock { Text = L("Clique em GRAVAR, jogue normalmente (pode ser em tela cheia) e depois volte e clique em PARAR. O PrivaFen mostra o que segurou o seu desempenho na partida."),
                                                  Foreground = B("#8F8F8F"), FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
-            recBtn = new Button { Style = (Style)Shell.Res("Btn"), Content = "GRAVAR", Margin = new Thickness(0, 10, 0, 0) };
+            recBtn = new Button { Style = Shell.Res("Btn"), Content = "GRAVAR", Margin = new Thickness(0, 10, 0, 0) };
             recBtn.Click += delegate { ToggleRecording(); };
             recInfo.Children.Add(recBtn);
             recCard.Child = recInfo;

@@ -101,7 +101,7 @@ namespace EllaVan
             StackPanel cs = new StackPanel();
             cpsTb = new TextBlock { Text = "— CPS", Foreground = B("#E6E6E6"), FontSize = 26, FontWeight = FontWeights.Bold, Tag = "notranslate" };
             cs.Children.Add(cpsTb);
-            clickBtn = new Button { Style = (Style)Shell.Res("Btn"), Content = "INICIAR TESTE DE CLIQUE (5s)", Margin = new Thickness(0, 10, 0, 0) };
+            clickBtn = new Button { Style = Shell.Res("Btn"), Content = "INICIAR TESTE DE CLIQUE (5s)", Margin = new Thickness(0, 10, 0, 0) };
             clickBtn.Click += (s, e) => StartClickTest();
             cs.Children.Add(clickBtn);
             cpsCard.Child = cs;
