@@ -134,9 +134,9 @@ internal static class FpsCounter
         for (var i = 0; i < total; i++) Marshal.WriteByte(p, i, 0);
         Marshal.WriteInt32(p, 0, total);
         Marshal.WriteInt32(p, 40, 1);                // Wnode.ClientContext: QPC timestamps
-        Marshal.WriteInt32(p, 44, 0x00020000 /*EVENT_TRACE_NO_PER_PROCESSOR_BUFFERING*/);
-        Marshal.WriteInt32(p, 64, 256);              // BufferSize
-        Marshal.WriteInt32(p, 68, 1);                // MinimumBuffers
+        Marshal.WriteInt32(p, 44, 0x00020000 /*Wnode.Flags: WNODE_FLAG_TRACED_GUID*/);
+        Marshal.WriteInt32(p, 64, 256);              // LogFileMode: EVENT_TRACE_REAL_TIME_MODE
+        Marshal.WriteInt32(p, 68, 1);                // FlushTimer: 1 s
         Marshal.WriteInt32(p, 116, structSize);      // LoggerNameOffset
     }
 
