@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -115,7 +116,7 @@ namespace ZalnoBex
                 // Longer keys are tried first, so a phrase is replaced before any shorter key
                 // contained in it. Keys shorter than four characters, or without a letter, are
                 // never used as fragments.
-                foreach (string k in System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.Where(map.Keys, delegate(string x) { return x.Length >= 4 && Regex.IsMatch(x, @"\p{L}"); }), delegate(string x) { return x.Length; }))
+                foreach (string k in map.Keys.Where(delegate(string x) { return x.Length >= 4 && Regex.IsMatch(x, @"\p{L}"); }).OrderByDescending(delegate(string x) { return x.Length; }))
                 {
                     phrases.Add(new KeyValuePair<Regex, int>(new Regex(@"(?<![\p{L}\p{N}])" + Regex.Escape(k) + @"(?![\p{L}\p{N}])", RegexOptions.CultureInvariant), phraseKeys.Count));
                     phraseKeys.Add(k);
@@ -139,7 +140,7 @@ namespace ZalnoBex
             {
                 // The set of every translated value is built lazily. A string that is already
                 // English or Spanish is therefore not reported as missing.
-                if (values == null) values = new HashSet<string>(System.Linq.Enumerable.SelectMany(map.Values, delegate(string[] v) { return v; }));
+                if (values == null) values = new HashSet<string>(map.Values.SelectMany(delegate(string[] v) { return v; }));
                 if (!values.Contains(core)) Missing.Add(core);
             }
             return r;
@@ -169,7 +170,7 @@ namespace ZalnoBex
             DependencyObject d = o as DependencyObject; if (d == null) return;
             // The children are copied to a list first because translating content can replace
             // children while they are being enumerated.
-            foreach (object c in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<object>(LogicalTreeHelper.GetChildren(d)))) Walk(c);
+            foreach (object c in LogicalTreeHelper.GetChildren(d).Cast<object>().ToList()) Walk(c);
         }
 
         // ---- the language picker shown at first launch and on demand ----
