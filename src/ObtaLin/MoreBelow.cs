@@ -68,7 +68,7 @@ namespace ObtaLin
             bool show = sv.IsVisible && sv.ActualHeight >= 180 && sv.ScrollableHeight > 4 && sv.VerticalOffset < sv.ScrollableHeight - 4;
             host.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
             // While hidden, the adorner must not intercept clicks meant for the list.
-            IsHitTestVisible = show;   // while hidden it must not intercept clicks meant for the list
+            IsHitTestVisible = show;
         }
 
         protected override int VisualChildrenCount { get { return 1; } }
